@@ -106,11 +106,11 @@ static class Arsiv
         foreach (string c in kaynaklar)
         {
             string yol;
-            // The trailing backslash is trimmed so the dizin + "\\" test in Coz works. Paths are
+            // The trailing separator is trimmed so the prefix test in Coz works. Paths are
             // compared case-insensitively, so the same folder listed twice is kept once. Index k
             // in requests means a position in this list, so reordering kaynaklar.txt changes which
             // folder a k refers to.
-            try { yol = Path.GetFullPath(Path.IsPathRooted(c) ? c : Path.Combine(KOK, c)).TrimEnd('\\'); }
+            try { yol = Path.GetFullPath(Path.IsPathRooted(c) ? c : Path.Combine(KOK, c)).TrimEnd(Path.DirectorySeparatorChar); }
             catch { continue; }
             if (gorulen.Add(yol)) r.Add(yol);
         }
@@ -127,12 +127,12 @@ static class Arsiv
         string rel = Sorgu(q, "y") ?? "";
         string dizin = kaynaklar[ki];
         string tam;
-        try { tam = Path.GetFullPath(Path.Combine(dizin, rel.Replace('/', '\\'))); }
+        try { tam = Path.GetFullPath(Path.Combine(dizin, rel.Replace('/', Path.DirectorySeparatorChar))); }
         catch { return null; }
         // GetFullPath has already resolved any ".." in y, so this prefix test keeps the result
-        // inside the source folder. The added "\\" also rejects sibling folders and the folder
+        // inside the source folder. The added separator also rejects sibling folders and the folder
         // itself: with dizin C:\A\Belgeler, "../x" and C:\A\BelgelerX\f both fail.
-        if (!tam.StartsWith(dizin + "\\", StringComparison.OrdinalIgnoreCase)) return null;
+        if (!tam.StartsWith(dizin + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
         if (!File.Exists(tam) && !Directory.Exists(tam)) return null;
         return tam;
     }
