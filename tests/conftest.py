@@ -36,7 +36,7 @@ class Arsiv:
 
     def istek(self, yontem, yol, govde=None, **basliklar):
         baglanti = http.client.HTTPConnection("localhost", self.port, timeout=120)
-        baglanti.request(yontem, yol, govde, {k.replace("_", "-"): v for k, v in basliklar.items()})
+        baglanti.request(yontem, yol, govde, basliklar)
         cevap = baglanti.getresponse()
         return cevap.status, cevap.headers, cevap.read()
 
