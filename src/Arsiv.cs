@@ -154,7 +154,7 @@ static class Arsiv
     {
         try
         {
-            var istek = (HttpWebRequest)WebRequest.Create(adres + "api/durum");
+            var istek = (HttpWebRequest)WebRequest.Create(adres + "api/durum?kisa");
             istek.Timeout = 700;
             using (var tepki = (System.Net.HttpWebResponse)istek.GetResponse())
             using (var r = new StreamReader(tepki.GetResponseStream()))
@@ -340,7 +340,7 @@ static class Arsiv
             string liste = string.Join(",", kaynaklar.Select(delegate(string k)
             {
                 int n = 0;
-                if (Directory.Exists(k)) try { n = Directory.EnumerateFiles(k, "*", SearchOption.AllDirectories).Take(100000).Count(); } catch { }
+                if (Directory.Exists(k) && Sorgu(q, "kisa") == null) try { n = Directory.EnumerateFiles(k, "*", SearchOption.AllDirectories).Take(100000).Count(); } catch { }
                 return "{\"ad\":" + JsonMetin(Path.GetFileName(k)) + ",\"yol\":" + JsonMetin(k) + ",\"dosya\":" + n + "}";
             }));
             // Any "kisa" parameter, even an empty one, leaves out the source list. This skips
@@ -370,6 +370,9 @@ static class Arsiv
                     // Closing stdin lets a script that reads input see end of input instead of
                     // waiting.
                     p.StandardInput.Close();
+                    // Stderr is drained in the background so a script that writes much to it
+                    // cannot fill the pipe and block.
+                    p.BeginErrorReadLine();
                     string cevap = p.StandardOutput.ReadToEnd();
                     // The check runs only when no indexing is in progress. Output that does not
                     // start with "{" is ignored, and the default {"degisti":false} is sent
@@ -504,7 +507,12 @@ static class Arsiv
             try
             {
                 using (var pr = Process.Start(PyBilgi("\"" + Path.Combine(KOK, "_arac", "sayfa.py") + "\" \"" + tam + "\" " + sayfa + " \"" + gecici + "\" " + w)))
-                { pr.StandardInput.Close(); pr.WaitForExit(60000); }
+                {
+                    // Both pipes are drained so the child cannot block on them. A child still
+                    // running after 60 s is killed and its partial image dropped.
+                    pr.StandardInput.Close(); pr.BeginOutputReadLine(); pr.BeginErrorReadLine();
+                    if (!pr.WaitForExit(60000)) try { pr.Kill(); pr.WaitForExit(); File.Delete(gecici); } catch { }
+                }
                 if (!File.Exists(gecici)) { Yaz(r, 500, "text/plain", "sayfa üretilemedi"); return; }
                 byte[] v = File.ReadAllBytes(gecici);
                 r.ContentType = "image/png"; r.ContentLength64 = v.Length;

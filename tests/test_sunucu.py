@@ -1,6 +1,9 @@
 import os
+import subprocess
+import time
 
 import fitz
+import pytest
 
 
 def test_ilk_baslangic_sayfayi_sablondan_kopyalar(arsiv):
@@ -57,3 +60,27 @@ def test_kapat_sureci_bitirir(arsiv):
 def test_yabanci_host_ve_origin_reddedilir(arsiv):
     assert arsiv.istek("GET", "/api/durum", Host="localhost:1")[0] == 403
     assert arsiv.istek("POST", "/api/kapat", b"", Origin="http://example.com")[0] == 403
+
+
+def test_ikinci_baslangic_calisani_kullanir(arsiv):
+    # Many sources with many files make the full status slower than the launch's check.
+    cok = os.path.join(arsiv.klasor, "..", "cok")
+    for d in range(200):
+        os.makedirs(os.path.join(cok, str(d)))
+        for f in range(100):
+            open(os.path.join(cok, str(d), "%d.txt" % f), "w").close()
+    for i in range(100):
+        os.symlink(cok, cok + str(i))
+    with open(os.path.join(arsiv.klasor, "kaynaklar.txt"), "w") as f:
+        f.write("".join("../cok%d\n" % i for i in range(100)))
+    ikinci = subprocess.Popen(["mono", arsiv.surec.args[1], "/tarayicisiz"], cwd=arsiv.klasor,
+                              stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
+    port = arsiv.port
+    try:
+        time.sleep(5)
+        for arsiv.port in range(port + 1, 47721):
+            with pytest.raises(OSError):
+                arsiv.istek("GET", "/api/durum?kisa")
+    finally:
+        ikinci.kill()
+        arsiv.port = port
