@@ -156,7 +156,7 @@ static class Arsiv
         {
             var istek = (HttpWebRequest)WebRequest.Create(adres + "api/durum?kisa");
             istek.Timeout = 700;
-            using (var tepki = (System.Net.HttpWebResponse)istek.GetResponse())
+            using (var tepki = istek.GetResponse())
             using (var r = new StreamReader(tepki.GetResponseStream()))
             {
                 string metin = r.ReadToEnd();
@@ -269,7 +269,7 @@ static class Arsiv
         var menu = new ContextMenuStrip();
         Icon ik; try { ik = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { ik = SystemIcons.Application; }
         var tepsi = new NotifyIcon { Icon = ik, Text = Ad + M(" – çalışıyor", " – running", " – läuft", " – en cours", " – en marcha"), Visible = true, ContextMenuStrip = menu };
-        var ac = menu.Items.Add(M("Tarayıcıda aç", "Open in browser", "Im Browser öffnen", "Ouvrir dans le navigateur", "Abrir en el navegador")); ac.Font = new System.Drawing.Font(ac.Font, System.Drawing.FontStyle.Bold); ac.Click += delegate { Ac(adres); };
+        var ac = menu.Items.Add(M("Tarayıcıda aç", "Open in browser", "Im Browser öffnen", "Ouvrir dans le navigateur", "Abrir en el navegador")); ac.Font = new Font(ac.Font, FontStyle.Bold); ac.Click += delegate { Ac(adres); };
         menu.Items.Add(M("Klasörü aç", "Open folder", "Ordner öffnen", "Ouvrir le dossier", "Abrir carpeta"), null, delegate { Process.Start("explorer.exe", "\"" + KOK + "\""); });
         menu.Items.Add(M("Kullanım kılavuzu", "User guide", "Anleitung", "Guide d'utilisation", "Guía de uso"), null, delegate { Ac(adres, "Kullanim_Kilavuzu.html"); });
         menu.Items.Add(new ToolStripSeparator());
@@ -391,7 +391,7 @@ static class Arsiv
             Yaz(r, 200, "application/json", "{\"ok\":true}");
             new Thread(delegate()
             {
-                System.Threading.Thread.Sleep(400);
+                Thread.Sleep(400);
                 // Taking and releasing kilit waits for any save in /api/kaydet to finish, so the
                 // process never exits halfway through replacing the HTML file. The sleep before it
                 // gives the response time to reach the browser.
@@ -591,5 +591,5 @@ static class Arsiv
             catch (HttpListenerException) { /* tarayıcı vazgeçti (araması/kaydırması) — normal */ }
         }
     }
-    static readonly System.Threading.SemaphoreSlim cizici = new System.Threading.SemaphoreSlim(3);
+    static readonly SemaphoreSlim cizici = new SemaphoreSlim(3);
 }
