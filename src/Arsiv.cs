@@ -329,9 +329,9 @@ static class Arsiv
             konak + "/" != adres.Substring(7).Replace("localhost", "127.0.0.1")) { Yaz(r, 403, "text/plain", "izin yok"); return; }
         if (yaz)
         {
-            string kok = q.Headers["Origin"];
+            string koken = q.Headers["Origin"];
             // Only POST is checked, and a request without an Origin header passes.
-            if (kok != null && kok.TrimEnd('/') + "/" != adres) { Yaz(r, 403, "text/plain", "izin yok"); return; }
+            if (koken != null && koken.TrimEnd('/') + "/" != adres) { Yaz(r, 403, "text/plain", "izin yok"); return; }
         }
 
         if (yol == "/api/durum")
