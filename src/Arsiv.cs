@@ -169,7 +169,7 @@ static class Arsiv
         catch { return false; }
     }
 
-    static void Ac(string adres, string sayfa = "Arsiv.html")
+    static void Ac(string adres, string sayfa = HTML)
     {
         try { Process.Start(new ProcessStartInfo(adres + sayfa) { UseShellExecute = true }); }
         catch (Exception ex)
